@@ -243,3 +243,69 @@ public sealed class QuizResult {
     public QuizResultBody Result { get; init; } = new();
     public Progress? Progress { get; init; }
 }
+
+/// <summary>A course category (track), with the number of courses the site counts in it.</summary>
+public sealed class Category {
+    public int Id { get; init; }
+    public string Name { get; init; } = "";
+    public int? Count { get; init; }
+}
+
+/// <summary>A course's running time.</summary>
+public sealed class Duration {
+    public int Hours { get; init; }
+    public int Minutes { get; init; }
+}
+
+/// <summary>How many lessons and quizzes a course holds.</summary>
+public sealed class Counts {
+    public int Lessons { get; init; }
+    public int Quizzes { get; init; }
+}
+
+/// <summary>A course's average review and the number of reviews.</summary>
+public sealed class Rating {
+    public double Average { get; init; }
+    public int Count { get; init; }
+}
+
+/// <summary>
+/// What a course costs. Amount is the price to pay and Regular the price before a discount;
+/// BuyUrl leads to the site's checkout.
+/// </summary>
+public sealed class Price {
+    public bool Free { get; init; }
+    public double? Amount { get; init; }
+    public double? Regular { get; init; }
+    public int? DiscountPercent { get; init; }
+    public double? Saving { get; init; }
+    public string Currency { get; init; } = "EGP";
+    public string? BuyUrl { get; init; }
+}
+
+/// <summary>A learner's completion of a course.</summary>
+public sealed class Progress {
+    public double Percent { get; init; }
+    public bool IsCompleted { get; init; }
+}
+
+/// <summary>A video: "youtube", "vimeo" or "file" by Url, or "embed" by Html.</summary>
+public sealed class Video {
+    public string Kind { get; init; } = "";
+    public string? Url { get; init; }
+    public string? Html { get; init; }
+    public string? Poster { get; init; }
+}
+
+/// <summary>One item of a course's curriculum: "lesson", "quiz", "assignment", "live"…</summary>
+public sealed class CurriculumItem {
+    public int Id { get; init; }
+    public string Type { get; init; } = "";
+    public string Title { get; init; } = "";
+    /// <summary>Permalink.</summary>
+    public string Link { get; init; } = "";
+    public bool Locked { get; init; }
+    public bool Done { get; init; }
+    public int? DurationSeconds { get; init; }
+    public bool? IsPreview { get; init; }
+}

@@ -70,7 +70,7 @@ public sealed class SiteApi
       {
          ["q"] = question,
          ["intent"] = intent,
-         ["lang"] = lang == Lang.Arabic ? "ar" : "en",
+         ["lang"] = lang == Lang.Ar ? "ar" : "en",
          ["history"] = history.Select(h => new Dictionary<string, string> { ["role"] = h.Role, ["text"] = h.Text }).ToList(),
          ["page_url"] = http.SiteUrl + "/?source=windows-app",
          ["page_title"] = "Windows app",

@@ -32,5 +32,5 @@ public static class SitePages
    /// <summary>
    /// Every language other than Arabic resolves to the English path.
    /// </summary>
-   public static string Path(this SitePage page, Lang lang) => lang != Lang.Arabic ? page.Paths().En : page.Paths().Ar;
+   public static string Path(this SitePage page, Lang lang) => lang != Lang.Ar ? page.Paths().En : page.Paths().Ar;
 }
