@@ -19,7 +19,7 @@ public partial class App : System.Windows.Application
         base.OnStartup(e);
         // Fetch's lambda reads Model only when a picture is requested, and the theme is applied
         // before any window exists, so the first page builds with the right resources.
-        Model = new AppModel(LiveSite);
+        Model = new AppModel(Environment.GetEnvironmentVariable("DRARIDOR_SITE") ?? LiveSite);
         ImageCache.Fetch = url => Model.Http.Get(url);
         Theme.Apply(Theme.UseDark(Settings.Current.Theme));
 

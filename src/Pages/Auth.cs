@@ -104,7 +104,7 @@ public sealed class RegisterPage : PageView
 
         var privacy = Ui.Plain(Ui.HeadText(L.T("سياسة الخصوصية", "privacy policy"), 15, "CyanText", null, false),
             () => R.Web(M.Site.Url(SitePage.Privacy), L.T("سياسة الخصوصية", "Privacy policy")));
-        terms.Content = Ui.H(4, Ui.Text(L.T("أوافق على الشروط و", "I accept the terms and"), 15, "Text", false, null, false), privacy);
+        terms.Content = Ui.H(4, Ui.Text(L.T("أوافق على الشروط و", "I accept the terms and"), 15, "Text", false, null), privacy);
         terms.VerticalContentAlignment = VerticalAlignment.Center;
 
         var termsError = Ui.Text("", 13, "Sale");

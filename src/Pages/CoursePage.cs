@@ -404,7 +404,7 @@ public sealed class CoursePage : PageView
     {
         var user = M.Session.User;
         if (c.Enrolled && c.Progress?.IsCompleted == true)
-            return new CourseAction(L.T("شهادتي", "My certificate"), "\uEB95", () => { R.Web(c.CertificateUrl ?? c.Link, L.T("شهادتي", "My certificate"), external: true); return Task.CompletedTask; });
+            return new CourseAction(L.T("شهادتي", "My certificate"), "\uEB95", () => { R.Web(c.CertificateUrl ?? c.Link, L.T("شهادتي", "My certificate"), signedIn: true); return Task.CompletedTask; });
         if (c.Enrolled && c.CanComplete == true && (c.Progress?.Percent ?? 0) >= 100)
             return new CourseAction(L.T("إنهاء الدورة", "Finish course"), "\uE930", () => M.Api.CompleteCourse(c.Id));
         if (c.Enrolled && c.NextItem is { } next)
@@ -416,7 +416,7 @@ public sealed class CoursePage : PageView
             return new CourseAction(L.T("سجّل في الدورة", "Enroll in the course"), null, () => { R.Login(); return Task.CompletedTask; });
         if (c.Price is null || c.Price.Free)
             return new CourseAction(L.T("سجّل في الدورة مجاناً", "Enroll for free"), null, () => M.Api.Enroll(c.Id));
-        return c.Price.BuyUrl is { } u ? new CourseAction(L.T("سجّل في الدورة", "Enroll in the course"), null, () => { R.Web(u, L.T("إتمام الاشتراك", "Checkout"), external: true); return Task.CompletedTask; }) : null;
+        return c.Price.BuyUrl is { } u ? new CourseAction(L.T("سجّل في الدورة", "Enroll in the course"), null, () => { R.Web(u, L.T("إتمام الاشتراك", "Checkout"), signedIn: true); return Task.CompletedTask; }) : null;
     }
 
     /// <summary>

@@ -202,7 +202,7 @@ public sealed class HomePage : PageView
             {
                 // shot only grows, and the modulo picks the next image in a loop. With 3 images,
                 // shots 0..5 show 0,1,2,0,1,2.
-                var img = new RemoteImage(h.Images[shot % h.Images.Count], fit: System.Windows.Media.Stretch.UniformToFill)
+                var img = new RemoteImage(h.Images[shot % h.Images.Count], stretch: System.Windows.Media.Stretch.UniformToFill)
                 { Opacity = 0 };
                 slides.Children.Add(img);
                 img.BeginAnimation(OpacityProperty,
@@ -260,12 +260,12 @@ public sealed class HomePage : PageView
         // Only the first three pills get icons, and only the first is green.
         var icons = new[] { "\uEA18", "\uE774", "\uE707" };
         for (int i = 0; i < h.Pills.Count; i++)
-            pills.Children.Add(Ui.M(Ui.Pill(h.Pills[i], i == 0 ? PillTone.Green : PillTone.Plain,
+            pills.Children.Add(Ui.M(Ui.Pill(h.Pills[i], i == 0 ? PillTone.Turq : PillTone.Plain,
                 i < icons.Length ? icons[i] : null), 0, 0, 10, 10));
 
         var copy = Ui.V(24,
             text, badge,
-            h.Sub.Length > 0 ? Ui.Text(h.Sub, 20, "TextSoft", lines: true) : null,
+            h.Sub.Length > 0 ? Ui.Text(h.Sub, 20, "TextSoft", wrap: true) : null,
             buttons, h.Pills.Count > 0 ? pills : null);
         copy.VerticalAlignment = VerticalAlignment.Center;
 
@@ -300,7 +300,7 @@ public sealed class HomePage : PageView
         // app runs right-to-left.
         FrameworkElement logo = url is null
             ? new System.Windows.Controls.Image { Source = ImageCache.Local("Assets/logo.png"), FlowDirection = FlowDirection.LeftToRight }
-            : new RemoteImage(url, fit: System.Windows.Media.Stretch.Uniform);
+            : new RemoteImage(url, stretch: System.Windows.Media.Stretch.Uniform);
         // The logo takes 80% of the holder, 272 px at the hero's 340, leaving the glow and ring
         // visible around it.
         logo.Width = size * 0.8;
@@ -321,7 +321,7 @@ public sealed class HomePage : PageView
             var cell = Ui.V(6,
                 Ui.Ltr(Ui.HeadText(stats[i].Value, 44, "TurqText", FontWeights.ExtraBold))
                     .With<TextBlock>(t => t.HorizontalAlignment = HorizontalAlignment.Center),
-                Ui.Text(stats[i].Label, 17, "Muted", lines: true)
+                Ui.Text(stats[i].Label, 17, "Muted", wrap: true)
                     .With<TextBlock>(t => { t.TextAlignment = TextAlignment.Center; t.HorizontalAlignment = HorizontalAlignment.Center; }));
             var border = new Border
             {
@@ -351,7 +351,7 @@ public sealed class HomePage : PageView
                 new RemoteImage(active.Image, System.Windows.Media.Stretch.UniformToFill, 16, true) { Width = 96, Height = 96 },
                 Ui.V(8,
                     Ui.Eyebrow(L.T("كمّل التعلّم", "Continue learning")),
-                    Ui.HeadText(active.Title, 18, "Text", lines: true),
+                    Ui.HeadText(active.Title, 18, "Text", wrap: true),
                     Ui.ProgressLine(active.Progress?.Percent ?? 0, false)
                         .With<UIElement>(p => ((FrameworkElement)p).Width = 420))), 16);
             host.Content = Ui.M(Ui.Contain(Ui.Plain(card, () => R.Push(new CoursePage(active.Id)), active.Title), 1180, 32), 0, 32, 0, 0);
@@ -379,7 +379,7 @@ public sealed class HomePage : PageView
             if (shown.Count > 0)
                 host.Content = Grid(320, 3, shown.Select(x => Ui.CourseCard(x, () => R.Push(new CoursePage(x.Id)))));
             else if (coursesError is not null)
-                host.Content = Ui.Text(ApiError.Describe(coursesError), 16, "Muted", lines: true);
+                host.Content = Ui.Text(ApiError.Describe(coursesError), 16, "Muted", wrap: true);
             else
                 host.Content = new Grid { Height = 200, Children = { new Spinner() } };
         }
@@ -429,8 +429,8 @@ public sealed class HomePage : PageView
 
         var top = Ui.Spread(icon, count, VerticalAlignment.Top);
         var copy = Ui.V(10,
-            Ui.HeadText(t.Title, 26, "Text", lines: true),
-            Ui.Lines(Ui.Text(t.Blurb, 15, "TextSoft", lines: true), 4),
+            Ui.HeadText(t.Title, 26, "Text", wrap: true),
+            Ui.Lines(Ui.Text(t.Blurb, 15, "TextSoft", wrap: true), 4),
             Ui.H(8,
                 Ui.HeadText(L.T("استعرض المسار", "Explore the track"), 15, "CyanText"),
                 Ui.Glyph(Ic.Next, 12, "CyanText")));
@@ -472,8 +472,8 @@ public sealed class HomePage : PageView
                 Child = new RemoteImage(f.Image, System.Windows.Media.Stretch.UniformToFill, 16, true),
             },
             badge,
-            Ui.HeadText(f.Title, 19, "Text", lines: true),
-            Ui.Text(f.Text, 16, "Muted", lines: true).With<TextBlock>(t => t.LineHeight = 28));
+            Ui.HeadText(f.Title, 19, "Text", wrap: true),
+            Ui.Text(f.Text, 16, "Muted", wrap: true).With<TextBlock>(t => t.LineHeight = 28));
         var border = Ui.Box(column, null, "Line", 20, new Thickness(28));
         border.Background = new MLinearGradientBrush(
             ((System.Windows.Media.SolidColorBrush)Theme.Get("Glass")).Color,
@@ -489,7 +489,7 @@ public sealed class HomePage : PageView
             Ui.Text(p.Caption, 14, "Muted").With<TextBlock>(t => t.Width = 300)),
             () => R.Push(new GalleryPage()), p.Caption)).ToArray());
         var head = Ui.Spread(
-            Ui.HeadText(a.Title, 30, "Text", lines: true),
+            Ui.HeadText(a.Title, 30, "Text", wrap: true),
             a.More is null ? new Grid() : Ui.LinkArrow(a.More.Label, () => R.Push(new GalleryPage())),
             VerticalAlignment.Center);
         return Band(Ui.V(24, head, Ui.HScroll(row)), false, 56);
@@ -503,10 +503,10 @@ public sealed class HomePage : PageView
         icon.Width = 64; icon.Height = 64;
         var door = Ui.Box(Ui.V(16,
             Ui.With<Border>(icon, i => i.HorizontalAlignment = HorizontalAlignment.Center),
-            Ui.HeadText(l.Title, 30, "Text", lines: true)
+            Ui.HeadText(l.Title, 30, "Text", wrap: true)
                 .With<TextBlock>(t => { t.TextAlignment = TextAlignment.Center;
                     t.HorizontalAlignment = HorizontalAlignment.Center; }),
-            l.Text.Length > 0 ? Ui.Text(l.Text, 17, "Muted", lines: true)
+            l.Text.Length > 0 ? Ui.Text(l.Text, 17, "Muted", wrap: true)
                 .With<TextBlock>(t => { t.TextAlignment = TextAlignment.Center;
                     t.HorizontalAlignment = HorizontalAlignment.Center;
                     t.MaxWidth = 700; }) : null,
@@ -533,10 +533,10 @@ public sealed class HomePage : PageView
             Margin = new Thickness(0, 6, 0, 0),
         };
         var body = Ui.M(Ui.V(4,
-            Ui.Lines(Ui.HeadText(m.Name, 16, "Text", lines: true)
+            Ui.Lines(Ui.HeadText(m.Name, 16, "Text", wrap: true)
                 .With<TextBlock>(t => { t.TextAlignment = TextAlignment.Center;
                     t.HorizontalAlignment = HorizontalAlignment.Center; }), 2),
-            Ui.Lines(Ui.Text(m.Role, 14, "Muted", lines: true)
+            Ui.Lines(Ui.Text(m.Role, 14, "Muted", wrap: true)
                 .With<TextBlock>(t => { t.TextAlignment = TextAlignment.Center;
                     t.HorizontalAlignment = HorizontalAlignment.Center; }), 2),
             rule), 14, 14, 14, 16);
@@ -554,7 +554,7 @@ public sealed class HomePage : PageView
 
     /// <summary>A heading over a column of items.</summary>
     internal static UIElement HomeCol(string title, params UIElement[] items) => Ui.V(12,
-        items.Prepend(Ui.HeadText(title, 17, "Text", lines: true)).ToArray());
+        items.Prepend(Ui.HeadText(title, 17, "Text", wrap: true)).ToArray());
 
     private UIElement Testimonials(HomeSection.Testimonials t)
     {
@@ -577,18 +577,18 @@ public sealed class HomePage : PageView
             current = (i + t.Items.Count) % t.Items.Count;
             var item = t.Items[current];
             var avatar = Ui.Box(
-                Ui.HeadText(item.Name.Length > 0 ? item.Name.Substring(0, 1) : "", 18, "CyanText", lines: true)
+                Ui.HeadText(item.Name.Length > 0 ? item.Name.Substring(0, 1) : "", 18, "CyanText", wrap: true)
                 .With<TextBlock>(x => { x.HorizontalAlignment = HorizontalAlignment.Center;
                     x.VerticalAlignment = VerticalAlignment.Center; }), "CyanSoft", null, 22);
             avatar.Width = 44; avatar.Height = 44;
             host.Content = Ui.Card(Ui.V(16,
                 Ui.Glyph("\uE9B2", 30, "CyanText")
                     .With<TextBlock>(g => g.HorizontalAlignment = HorizontalAlignment.Left),
-                Ui.Text(item.Text, 18, "TextSoft", lines: true)
+                Ui.Text(item.Text, 18, "TextSoft", wrap: true)
                     .With<TextBlock>(x => x.LineHeight = 32),
                 Ui.H(12, avatar,
-                    Ui.V(2, Ui.HeadText(item.Name, 16, "Text", lines: true),
-                        item.Role.Length > 0 ? Ui.Text(item.Role, 14, "Muted", lines: true) : null))), 32);
+                    Ui.V(2, Ui.HeadText(item.Name, 16, "Text", wrap: true),
+                        item.Role.Length > 0 ? Ui.Text(item.Role, 14, "Muted", wrap: true) : null))), 32);
             // Dots are rebuilt on each change so the current one is drawn wide (24 px against 9).
             dots.Children.Clear();
             for (int i2 = 0; i2 < t.Items.Count; i2++)
@@ -634,7 +634,7 @@ public sealed class HomePage : PageView
         var title = Ui.With<TextBlock>(Ui.Accent(c.Heading.Parts, 36, "OnBrand"),
             t => { t.TextAlignment = TextAlignment.Center; t.HorizontalAlignment = HorizontalAlignment.Center; });
         var body = c.Heading.Intro.Length > 0 ? Ui.With<TextBlock>(
-            Ui.Text(c.Heading.Intro, 18, lines: true), t =>
+            Ui.Text(c.Heading.Intro, 18, wrap: true), t =>
             {
                 // Fixed light text, because this panel always sits on the navy gradient whatever
                 // the theme.
@@ -677,12 +677,12 @@ public sealed class HomePage : PageView
             Ui.H(12,
                 new System.Windows.Controls.Image { Source = ImageCache.Local("Assets/logo.png"),
                     Width = 54, Height = 54, FlowDirection = FlowDirection.LeftToRight },
-                Ui.V(0, Ui.HeadText(L.T("أكاديمية نورثويند", "Northwind Academy"), 17, "Text", lines: true),
-                    Ui.Text(L.T("للتدريب البدني", "of Physical Training"), 13, "Muted", lines: true))),
+                Ui.V(0, Ui.HeadText(L.T("أكاديمية نورثويند", "Northwind Academy"), 17, "Text", wrap: true),
+                    Ui.Text(L.T("للتدريب البدني", "of Physical Training"), 13, "Muted", wrap: true))),
             Ui.With<TextBlock>(Ui.Text(L.T(
                 "منصة تعليمية متخصصة في علوم الرياضة: الطب الرياضي، تدريب كرة القدم، واللياقة البدنية، بشهادات معتمدة قابلة للتحقق.",
                 "A learning platform for sports sciences: sports medicine, football coaching and physical preparation, with verifiable certificates."),
-                15, "Muted", lines: true),
+                15, "Muted", wrap: true),
                 t => { t.MaxWidth = 380; t.LineHeight = 26; }));
         var quick = HomeCol(L.T("روابط سريعة", "Quick links"),
             Link(L.T("الدورات", "Courses"), () => R.ShowCourses()),
@@ -711,7 +711,7 @@ public sealed class HomePage : PageView
         var copy = Ui.Text(L.T(
             $"© {DateTime.Now.Year} أكاديمية نورثويند للتدريب البدني. جميع الحقوق محفوظة.",
             $"© {DateTime.Now.Year} Northwind Academy of Physical Training. All rights reserved."),
-            13, "Muted", lines: true);
+            13, "Muted", wrap: true);
         var footer = new Border
         {
             Child = Ui.M(Ui.Contain(Ui.V(28, grid, Ui.Divider(), copy), 1180, 32), 0, 56, 0, 40),

@@ -62,7 +62,7 @@ public sealed class LessonPage : PageView
         // Finished badge, or offer to mark it done
         if (M.Session.User is not null)
         {
-            var done = Box(H(8, Glyph("\uE930", 16, "TurqText"), HeadText(L.T("أنهيت الدرس ده", "You finished this lesson"), 15, "TurqText", grows: false)),
+            var done = Box(H(8, Glyph("\uE930", 16, "TurqText"), HeadText(L.T("أنهيت الدرس ده", "You finished this lesson"), 15, "TurqText", wrap: false)),
                 "TurqSoft", radius: 99, padding: new System.Windows.Thickness(16, 8, 16, 9), borderThickness: 1);
             done.HorizontalAlignment = HorizontalAlignment.Left;
 
@@ -115,7 +115,7 @@ public sealed class LessonPage : PageView
 
                 stack.Children.Add(Plain(Card(Spread(H(14, badge,
                     V(2, HeadText(name, 16), meta.Length > 0 ? Text(meta, 13, "Muted") : null)),
-                    Glyph("\uE896", 18, "CyanText")), () => OpenExternal(file.Url)), name));
+                    Glyph("\uE896", 18, "CyanText"))), () => OpenExternal(file.Url), name));
             }
         }
 

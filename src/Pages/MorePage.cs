@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using DrariDor.Data;
 using DrariDor.UI;
 

@@ -21,6 +21,6 @@ public static class Contact
     /// The message is percent-escaped so spaces, '&amp;' and Arabic text cannot break the query
     /// string.
     /// </summary>
-    public static string WhatsApp(string message)
+    public static string WhatsApp(string message = "")
         => "https://api.whatsapp.com/send/?phone=" + WhatsAppNumber + "&text=" + Uri.EscapeDataString(message);
 }

@@ -95,7 +95,7 @@ public sealed class MainWindow : Window
         App.Router.Changed += Render;
         // Dispatcher.Invoke runs the rebuild on the window's thread, whichever thread raises the
         // event.
-        App.Model.Session.Changed += () => Dispatcher.Invoke(BuildHeader);
+        App.Model.Session.Changed += () => Dispatcher.Invoke(() => { BuildHeader(); App.Router.Current.OnShown(); });
         // Native title bar follows the app theme.
         SourceInitialized += (_, _) => Theme.TitleBar(this);
         PreviewMouseDown += (_, e) =>
