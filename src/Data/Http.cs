@@ -52,6 +52,8 @@ public sealed class Http
     async Task<byte[]> Send(HttpMethod method, string url, HttpContent? content, bool signed)
     {
         using var request = new HttpRequestMessage(method, url) { Content = content };
+        // The site answers, its error messages included, in the interface's language.
+        request.Headers.AcceptLanguage.ParseAdd(L.Ar ? "ar" : "en");
         // The credential never leaves for another host, whatever the caller asked.
         if (signed && Session.Token is { } token && IsSite(url))
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
