@@ -39,37 +39,35 @@ public static class Api
         };
     }
 
-    /// <summary>A course as the catalogue lists it, with the asker's enrolment and progress.</summary>
-    static Course Summary(State state, HttpRequest r, SeedCourse c, Account? who, bool ar) => new()
+    /// <summary>
+    /// A course with the asker's enrolment and progress; in full, also its description, curriculum
+    /// (locked unless enrolled or a preview) and, for the enrolled, its announcements.
+    /// </summary>
+    static Course CourseOf(State state, HttpRequest r, SeedCourse c, Account? who, bool ar, bool full = false)
     {
-        Id = c.Id, Title = c.Title.In(ar), Link = $"{Base(r)}/courses/{c.Slug}/", Excerpt = c.Excerpt.In(ar),
-        Image = $"{Base(r)}/img/course-{c.Id}.png",
-        Categories = c.Categories.Select(id => state.Seed.Categories.First(k => k.Id == id)).Select(k => new Category { Id = k.Id, Name = k.Name.In(ar) }).ToList(),
-        Duration = new Duration { Hours = c.Hours, Minutes = c.Minutes }, TopicsCount = c.Topics.Count,
-        Counts = new Counts { Lessons = c.Items.Count(i => i.Type == "lesson"), Quizzes = c.Items.Count(i => i.Type == "quiz") },
-        StudentsCount = c.Students, Price = Price(r, c),
-        Rating = c.Reviews is { Count: > 0 } reviews ? new Rating { Average = reviews.Average(v => v.Rating), Count = reviews.Count } : null,
-        IsEnrolled = state.Enrolled(who, c.Id),
-        Progress = state.Enrolled(who, c.Id) ? state.Progress(who, c) : null,
-    };
-
-    static Course Full(State state, HttpRequest r, SeedCourse c, Account? who, bool ar)
-    {
-        var s = Summary(state, r, c, who, ar);
         var enrolled = state.Enrolled(who, c.Id);
         var progress = state.Progress(who, c);
         return new Course
         {
-            Id = s.Id, Title = s.Title, Link = s.Link, Excerpt = s.Excerpt, Image = s.Image, Categories = s.Categories,
-            Duration = s.Duration, TopicsCount = s.TopicsCount, Counts = s.Counts, StudentsCount = s.StudentsCount,
-            Rating = s.Rating, Price = s.Price, IsEnrolled = s.IsEnrolled, Progress = s.Progress,
-            ContentHtml = c.Content, Benefits = c.Benefits, Requirements = c.Requirements, Audience = c.Audience,
-            IntroVideo = Placeholder(s.Title),
-            Instructors = c.Instructors.Select(i => state.Seed.Instructors[i]).Select((p, i) => new Person
+            Id = c.Id, Title = c.Title.In(ar), Link = $"{Base(r)}/courses/{c.Slug}/", Excerpt = c.Excerpt.In(ar),
+            Image = $"{Base(r)}/img/course-{c.Id}.png",
+            Categories = c.Categories.Select(id => state.Seed.Categories.First(k => k.Id == id)).Select(k => new Category { Id = k.Id, Name = k.Name.In(ar) }).ToList(),
+            Duration = new Duration { Hours = c.Hours, Minutes = c.Minutes }, TopicsCount = c.Topics.Count,
+            Counts = new Counts { Lessons = c.Items.Count(i => i.Type == "lesson"), Quizzes = c.Items.Count(i => i.Type == "quiz") },
+            StudentsCount = c.Students, Price = Price(r, c),
+            Rating = c.Reviews is { Count: > 0 } reviews ? new Rating { Average = reviews.Average(v => v.Rating), Count = reviews.Count } : null,
+            IsEnrolled = enrolled,
+            Progress = enrolled ? progress : null,
+            ContentHtml = full ? c.Content : null,
+            Benefits = full ? c.Benefits : null,
+            Requirements = full ? c.Requirements : null,
+            Audience = full ? c.Audience : null,
+            IntroVideo = full ? Placeholder(c.Title.In(ar)) : null,
+            Instructors = !full ? null : c.Instructors.Select(i => state.Seed.Instructors[i]).Select((p, i) => new Person
             {
                 Id = i + 1, Name = p.Name.In(ar), Title = p.Role.In(ar), Avatar = Base(r) + p.Photo,
             }).ToList(),
-            Curriculum = c.Topics.Select(t => new Topic
+            Curriculum = !full ? null : c.Topics.Select(t => new Topic
             {
                 Id = t.Id, Title = t.Title,
                 Items = t.Items.Select(i => new CurriculumItem
@@ -78,10 +76,10 @@ public static class Api
                     Done = state.Done(who, i.Id), DurationSeconds = i.Seconds > 0 ? i.Seconds : null, IsPreview = i.Preview,
                 }).ToList(),
             }).ToList(),
-            CanComplete = enrolled && progress.Percent >= 100 && !progress.IsCompleted,
+            CanComplete = full ? enrolled && progress.Percent >= 100 && !progress.IsCompleted : null,
             CertificateUrl = progress.IsCompleted ? $"{Base(r)}/certificate/{c.Id}/" : null,
-            Announcements = enrolled ? c.Announcements : null,
-            Reviews = c.Reviews,
+            Announcements = full && enrolled ? c.Announcements : null,
+            Reviews = full ? c.Reviews : null,
         };
     }
 
@@ -97,10 +95,10 @@ public static class Api
         IResult Missing(HttpRequest r) => Fail(404, "not_found", T(r, "مش موجود.", "Not found."));
         object UserOf(Account a) => new { name = a.Name, email = a.Email, avatar = (string?)null };
 
-        api.MapGet("/courses", (HttpRequest r) => Results.Json(seed.Courses.Select(c => Summary(state, r, c, state.Who(r), Pages.Ar(r))), Seed.Json));
+        api.MapGet("/courses", (HttpRequest r) => Results.Json(seed.Courses.Select(c => CourseOf(state, r, c, state.Who(r), Pages.Ar(r))), Seed.Json));
 
         api.MapGet("/my/courses", (HttpRequest r) => state.Who(r) is { } who
-            ? Results.Json(seed.Courses.Where(c => state.Enrolled(who, c.Id)).Select(c => Summary(state, r, c, who, Pages.Ar(r))), Seed.Json)
+            ? Results.Json(seed.Courses.Where(c => state.Enrolled(who, c.Id)).Select(c => CourseOf(state, r, c, who, Pages.Ar(r))), Seed.Json)
             : SignInFirst(r));
 
         api.MapGet("/categories", (HttpRequest r) => Results.Json(seed.Categories.Select(k => new Category
@@ -109,7 +107,7 @@ public static class Api
         }), Seed.Json));
 
         api.MapGet("/courses/{id:int}", (int id, HttpRequest r) => seed.Course(id) is { } c
-            ? Results.Json(Full(state, r, c, state.Who(r), Pages.Ar(r)), Seed.Json)
+            ? Results.Json(CourseOf(state, r, c, state.Who(r), Pages.Ar(r), full: true), Seed.Json)
             : Missing(r));
 
         api.MapGet("/lessons/{id:int}", (int id, HttpRequest r) =>
