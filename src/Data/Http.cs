@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 
@@ -40,6 +39,12 @@ public sealed class Http
         url.StartsWith(SiteUrl + "/", StringComparison.OrdinalIgnoreCase) ||
         url.StartsWith(SiteUrl + "?", StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>
+    /// The Authorization header's value for a request to this address: the session's credential,
+    /// and only for the site's own address.
+    /// </summary>
+    public string? Authorization(string url) => Session.Token is { } token && IsSite(url) ? "Bearer " + token : null;
+
     /// <param name="signed">Whether the session's credential goes with the request.</param>
     public Task<byte[]> Get(string url, bool signed = false) => Send(HttpMethod.Get, url, null, signed);
 
@@ -55,8 +60,7 @@ public sealed class Http
         // The site answers, its error messages included, in the interface's language.
         request.Headers.AcceptLanguage.ParseAdd(L.Ar ? "ar" : "en");
         // The credential never leaves for another host, whatever the caller asked.
-        if (signed && Session.Token is { } token && IsSite(url))
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        if (signed && Authorization(url) is { } credential) request.Headers.TryAddWithoutValidation("Authorization", credential);
         try
         {
             using var response = await client.SendAsync(request);

@@ -34,8 +34,7 @@ public sealed class WebPage : PageView
                 core.AddWebResourceRequestedFilter(M.Http.SiteUrl + "/*", CoreWebView2WebResourceContext.All);
                 core.WebResourceRequested += (_, e) =>
                 {
-                    if (M.Http.IsSite(e.Request.Uri) && M.Session.Token is { } token)
-                        e.Request.Headers.SetHeader("Authorization", "Bearer " + token);
+                    if (M.Http.Authorization(e.Request.Uri) is { } credential) e.Request.Headers.SetHeader("Authorization", credential);
                 };
             }
             core.NavigationStarting += (_, e) =>
