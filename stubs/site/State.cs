@@ -40,12 +40,14 @@ public sealed class State(Seed seed)
 
     // ---- Accounts --------------------------------------------------------
 
+    /// <summary>The credential that came with the request, if any.</summary>
+    static string? Token(HttpRequest request) =>
+        request.Headers.Authorization.ToString() is var header && header.StartsWith("Bearer ") ? header[7..].Trim() : null;
+
     /// <summary>The account whose credential came with the request, if any.</summary>
     public Account? Who(HttpRequest request)
     {
-        var header = request.Headers.Authorization.ToString();
-        if (!header.StartsWith("Bearer ")) return null;
-        lock (gate) return tokens.TryGetValue(header[7..].Trim(), out var login) ? accounts[login] : null;
+        lock (gate) return Token(request) is { } token && tokens.TryGetValue(token, out var login) ? accounts[login] : null;
     }
 
     public Account? Find(string login, string password)
@@ -64,7 +66,7 @@ public sealed class State(Seed seed)
 
     public void SignOut(HttpRequest request)
     {
-        lock (gate) tokens.Remove(request.Headers.Authorization.ToString().Replace("Bearer ", ""));
+        if (Token(request) is { } token) lock (gate) tokens.Remove(token);
     }
 
     /// <summary>Creates the account, or says what is wrong with each field.</summary>
