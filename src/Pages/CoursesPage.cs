@@ -66,6 +66,8 @@ public sealed class CoursesPage : PageView
 
     private UIElement Build()
     {
+        // The kept controls leave the previous load's tree first, so a reload can place them again.
+        foreach (var kept in new FrameworkElement[] { search, filters, count, grid, empty }) (kept.Parent as Panel)?.Children.Remove(kept);
         var sub = Ui.Parts(T("الدورات", "Courses &"), T("والدبلومات", "Diplomas"));
         var head = SectionHead(new Heading(T("الكتالوج الكامل", "The full catalogue"), sub,
             T("اختر المسار الذي يناسب تخصصك — الطب الرياضي، أو تدريب كرة القدم، أو اللياقة البدنية والإعداد البدني. كل دورة تنتهي بشهادة من المعهد يمكن التحقق من صحتها إلكترونياً.",

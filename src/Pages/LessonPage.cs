@@ -51,7 +51,7 @@ public sealed class LessonPage : PageView
             else
             {
                 var holder = new Border { Background = System.Windows.Media.Brushes.Black, CornerRadius = new CornerRadius(20) };
-                holder.Child = With(Primary(L.T("شاهد الدرس من الموقع", "Watch on the website"), () => R.Web(lesson.Link, lesson.Title), null, false),
+                holder.Child = With(Primary(L.T("شاهد الدرس من الموقع", "Watch on the website"), () => R.Web(lesson.Link, lesson.Title, signedIn: true), null, false),
                     b => { b.HorizontalAlignment = HorizontalAlignment.Center; b.VerticalAlignment = VerticalAlignment.Center; });
                 stack.Children.Add(new AspectBox { Ratio = 16.0 / 9.0, Child = holder });
             }

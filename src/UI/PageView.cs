@@ -100,8 +100,9 @@ public sealed class Router
     /// </summary>
     public void Reset()
     {
-        // Cleared roots force fresh pages. The cleared stack means Show does not call OnHidden on
-        // the old page.
+        // Cleared roots force fresh pages. The page on screen is told it is hidden first, as every
+        // other way of leaving it does, since Show finds the stack cleared.
+        if (stack.Count > 0) Current.OnHidden();
         roots.Clear();
         stack.Clear();
         Show(Section.Home);
