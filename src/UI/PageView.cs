@@ -100,11 +100,9 @@ public sealed class Router
     /// </summary>
     public void Reset()
     {
-        // Cleared roots force fresh pages. The page on screen is told it is hidden first, as every
-        // other way of leaving it does, since Show finds the stack cleared.
-        if (stack.Count > 0) Current.OnHidden();
+        // Cleared roots force fresh pages. Show hides the page on screen and clears the stack, as
+        // for every other way of leaving a page.
         roots.Clear();
-        stack.Clear();
         Show(Section.Home);
     }
 
