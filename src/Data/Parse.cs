@@ -150,7 +150,7 @@ public static class Parse
             var card = ancestors.FirstOrDefault(p => p.First("h1, h2, h3, h4") != null && p.First("img") != null)
                        ?? anchor.ParentElement ?? anchor;
 
-            var title = card.First("h2, h3, h4")?.Plain() ?? "";
+            var title = card.First("h1, h2, h3, h4")?.Plain() ?? "";
             var meta = Regex.Replace(card.First(".book__meta")?.Plain() ?? "", @"\s+", " ");
             var cover = card.First("img")?.Abs("src", page.Address) ?? "";
             // A book is a lead when the marker class sits on the card, inside it, or on any

@@ -63,8 +63,9 @@ public sealed class LoginPage : PageView
 
     async void Submit()
     {
-        // An empty login or password does nothing and shows no message.
-        if (LoginBox.Text.Trim().Length == 0 || PasswordBox.Password.Length == 0) return;
+        // An empty login or password does nothing and shows no message, and so does Enter while a
+        // sign-in is still running.
+        if (!submit.IsEnabled || LoginBox.Text.Trim().Length == 0 || PasswordBox.Password.Length == 0) return;
         submit.IsEnabled = false;
         error.Visibility = Visibility.Collapsed;
         try

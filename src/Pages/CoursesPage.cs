@@ -40,8 +40,10 @@ public sealed class CoursesPage : PageView
     private void Load()
     {
         // The build callback stores the courses before building, because Build calls Refresh and
-        // Refresh filters this list.
-        view = new LoadView<List<Course>>(() => M.Courses(), (courses, _) => { list = courses; return Build(); });
+        // Refresh filters this list. A view replaced by a later load builds nothing, so its older
+        // courses can't land last or take back the kept controls.
+        LoadView<List<Course>>? mine = null;
+        view = mine = new LoadView<List<Course>>(() => M.Courses(), (courses, _) => { if (view != mine) return new Grid(); list = courses; return Build(); });
         Content = view;
     }
 

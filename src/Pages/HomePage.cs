@@ -95,8 +95,11 @@ public sealed class HomePage : PageView
     /// </summary>
     private async void LoadCourses()
     {
-        try { courses = await M.Courses(); coursesError = null; }
-        catch (Exception error) { coursesError = error; }
+        // A load overtaken by a later one (the session changed meanwhile) drops its answer, so
+        // an older list can't land last.
+        var asked = seenChanges;
+        try { var list = await M.Courses(); if (asked != seenChanges) return; courses = list; coursesError = null; }
+        catch (Exception error) { if (asked != seenChanges) return; coursesError = error; }
         // Every registered render runs after each load, including failed ones, so each host can
         // swap its spinner for cards or the error text.
         foreach (var action in onCourses) action();

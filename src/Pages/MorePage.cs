@@ -281,12 +281,13 @@ public sealed class VerifyPage : PageView
     }
 
     /// <summary>
-    /// Trims the input and does nothing if it is blank, leaving the previous result in place.
+    /// Trims the input and does nothing if it is blank or a check is still running, leaving the
+    /// previous result in place.
     /// </summary>
     private async void Check()
     {
         var number = Number.Text.Trim();
-        if (number.Length == 0)
+        if (number.Length == 0 || !check.IsEnabled)
         {
             return;
         }

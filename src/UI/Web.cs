@@ -192,6 +192,8 @@ public sealed class VideoView : Border
         }
         catch (Exception) // إذا لم يُثبّت النظام Edge WebView2 — ندر لكنه يحدث على نسخ ويندوز القديمة
         {
+            // Stop disposed the browser during setup and has already put the cover back.
+            if (Child != web) return;
             Child = Ui.With(Ui.Text(L.T("مش قادر أشغّل الفيديو هنا. ثبّت Microsoft Edge WebView2 من موقع مايكروسوفت.",
                 "The video player needs Microsoft Edge WebView2."), 15, null, wrap: true), t =>
             { t.Foreground = System.Windows.Media.Brushes.White; t.Margin = new Thickness(24); t.VerticalAlignment = VerticalAlignment.Center; t.TextAlignment = TextAlignment.Center; });
