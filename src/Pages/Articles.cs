@@ -114,7 +114,7 @@ public sealed class LearningPage : PageView
         seenChanges = M.Session.Changes;
         if (M.Session.User is not { } me)
         {
-            Content = Ui.EmptyState("\uE77B",
+            Content = Ui.EmptyState(Ic.Contact,
                 L.T("سجّل الدخول بحساب الموقع علشان تشوف دوراتك وتكمّل من مكان ما وقفت.",
                     "Sign in with your website account to see your courses."),
                 Ui.H(12, Ui.Primary(L.T("تسجيل الدخول", "Sign in"), PageView.R.Login),
@@ -136,7 +136,7 @@ public sealed class LearningPage : PageView
                     System.Windows.VerticalAlignment.Center);
                 UIElement body;
                 if (list.Count == 0)
-                    body = Ui.EmptyState("\uE7BE",
+                    body = Ui.EmptyState(Ic.Courses,
                         L.T("لسه مشتركتش في أي دورة.", "You haven't enrolled in a course yet."),
                         Ui.Primary(L.T("تصفّح الدورات", "Browse courses"),
                             () => PageView.R.ShowCourses()));

@@ -53,7 +53,7 @@ namespace DrariDor.Pages
             );
 
             var reset = Ui.Plain(Ui.H(8,
-                Ui.With(Ui.Glyph("\uE72C", 15), g => g.Foreground = Brushes.White),
+                Ui.With(Ui.Glyph(Ic.Refresh, 15), g => g.Foreground = Brushes.White),
                 Ui.With(Ui.HeadText(L.T("محادثة جديدة", "New chat"), 14, null, null, false),
                     t => t.Foreground = Brushes.White)),
                 () =>
@@ -82,7 +82,7 @@ namespace DrariDor.Pages
 
             // The send glyph is mirrored in Arabic.
             send = Ui.Btn("PrimaryButton",
-                Ui.With(Ui.Glyph("\uE724", 18), g => g.RenderTransform = new System.Windows.Media.ScaleTransform(L.Ar ? -1 : 1, 1, 9, 9)),
+                Ui.With(Ui.Glyph(Ic.Send, 18), g => g.RenderTransform = new System.Windows.Media.ScaleTransform(L.Ar ? -1 : 1, 1, 9, 9)),
                 Send);
             send.Width = 54;
             send.Padding = new(0);

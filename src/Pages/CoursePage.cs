@@ -151,8 +151,8 @@ public sealed class CoursePage : PageView
         {
             picture = new RemoteImage(c.Image, Stretch.UniformToFill, 20);
         }
-        // A 16:9 frame: 16 / 9 = 1.777…
-        var media = new AspectBox { Ratio = 1.7777777777777777, Child = picture };
+        // A 16:9 frame.
+        var media = new AspectBox { Ratio = 16.0 / 9, Child = picture };
         return Ui.V(18,
             crumb,
             tags,
@@ -172,7 +172,7 @@ public sealed class CoursePage : PageView
         // Notices about this course are shown inline at the top of the content column.
         foreach (var note in c.Announcements ?? [])
             col.Children.Add(Ui.M(Ui.Box(Ui.H(12,
-                Ui.With(Ui.Glyph("\uE946", 18, "CyanText"), g => g.VerticalAlignment = VerticalAlignment.Top),
+                Ui.With(Ui.Glyph(Ic.Info, 18, "CyanText"), g => g.VerticalAlignment = VerticalAlignment.Top),
                 Ui.V(4, Ui.HeadText(note.Title, 16, "Text"), Ui.Text(note.Text, 14, "TextSoft", wrap: true))), "CyanSoft", "CyanBorder", 16, new Thickness(16), 1), 0, 18, 0, 0));
 
         if ((c.Benefits ?? []).Count > 0)
@@ -181,7 +181,7 @@ public sealed class CoursePage : PageView
             var goals = new AdaptiveGrid { MinItemWidth = 280, MaxColumns = 2, Spacing = 14 };
             foreach (var item in c.Benefits!)
                 goals.Children.Add(Ui.H(10,
-                    Ui.With(Ui.Glyph("\uE930", 16, "TurqText"), g => g.VerticalAlignment = VerticalAlignment.Top),
+                    Ui.With(Ui.Glyph(Ic.Completed, 16, "TurqText"), g => g.VerticalAlignment = VerticalAlignment.Top),
                     Ui.With(Ui.Text(item, 16, "TextSoft", wrap: true), t => t.MaxWidth = 340)));
             col.Children.Add(Ui.Card(goals, 24));
         }
@@ -231,7 +231,7 @@ public sealed class CoursePage : PageView
         avatar.Height = 40;
 
         return Ui.Card(Ui.V(12,
-            Ui.H(3, Enumerable.Range(0, Math.Clamp(stars, 0, 5)).Select(_ => (UIElement)Ui.Glyph("\uE735", 14, "TurqText")).ToArray()),
+            Ui.H(3, Enumerable.Range(0, Math.Clamp(stars, 0, 5)).Select(_ => (UIElement)Ui.Glyph(Ic.Star, 14, "TurqText")).ToArray()),
             Ui.Lines(Ui.With(Ui.Text(text, 16, "TextSoft", wrap: true), t => { t.LineHeight = 28; t.FlowDirection = Ui.IsRightToLeft(text) ? FlowDirection.RightToLeft : FlowDirection.LeftToRight; }), 7),
             Ui.H(12, avatar, Ui.V(2, Ui.HeadText(name, 16, "Text", wrap: true), course.Length > 0 ? Ui.Text(course, 14, "CyanText", wrap: true) : null))), 22);
     }
@@ -277,7 +277,7 @@ public sealed class CoursePage : PageView
                 title.VerticalAlignment = VerticalAlignment.Center;
                 var meta = Ui.H(12,
                     Ui.Box(Ui.HeadText($"{topic.Items.Count}", 13, "Muted", FontWeights.SemiBold, false), "Glass", null, 99, new Thickness(10, 1, 10, 2)),
-                    Ui.With(Ui.Glyph("\uE70D", 13, "Muted"), g =>
+                    Ui.With(Ui.Glyph(Ic.ChevronDown, 13, "Muted"), g =>
                     {
                         g.RenderTransformOrigin = new Point(.5, .5);
                         // The chevron is flipped 180 degrees while the topic is open.
@@ -339,11 +339,11 @@ public sealed class CoursePage : PageView
     {
         var icon = item.Type switch
         {
-            "lesson" => "\uE768",
-            "quiz" => "\uE897",
-            "assignment" => "\uE8A5",
-            "live" => "\uE714",
-            _ => "\uE8F1",
+            "lesson" => Ic.Play,
+            "quiz" => Ic.Help,
+            "assignment" => Ic.Document,
+            "live" => Ic.Video,
+            _ => Ic.Library,
         };
 
         var dot = Ui.Box(Ui.With(Ui.Glyph(icon, 12, "CyanText"), g => g.HorizontalAlignment = HorizontalAlignment.Center), "Glass", null, 15);
@@ -357,9 +357,9 @@ public sealed class CoursePage : PageView
         // Done wins over locked. The preview pill appears only on unlocked, unfinished preview
         // items, and only for students not enrolled.
         UIElement? marker = item.Done
-            ? Ui.Glyph("\uE930", 16, "TurqText")
+            ? Ui.Glyph(Ic.Completed, 16, "TurqText")
             : item.Locked
-                ? Ui.Glyph("\uE72E", 14, "Muted")
+                ? Ui.Glyph(Ic.Lock, 14, "Muted")
                 : item.IsPreview == true && !enrolled ? Ui.Pill(L.T("معاينة", "Preview"), PillTone.Accent) : null;
 
         var grid = new Grid();
@@ -404,12 +404,12 @@ public sealed class CoursePage : PageView
     {
         var user = M.Session.User;
         if (c.Enrolled && c.Progress?.IsCompleted == true)
-            return new CourseAction(L.T("شهادتي", "My certificate"), "\uEB95", () => { R.Web(c.CertificateUrl ?? c.Link, L.T("شهادتي", "My certificate"), signedIn: true); return Task.CompletedTask; });
+            return new CourseAction(L.T("شهادتي", "My certificate"), Ic.Certificate, () => { R.Web(c.CertificateUrl ?? c.Link, L.T("شهادتي", "My certificate"), signedIn: true); return Task.CompletedTask; });
         if (c.Enrolled && c.CanComplete == true && (c.Progress?.Percent ?? 0) >= 100)
-            return new CourseAction(L.T("إنهاء الدورة", "Finish course"), "\uE930", () => M.Api.CompleteCourse(c.Id));
+            return new CourseAction(L.T("إنهاء الدورة", "Finish course"), Ic.Completed, () => M.Api.CompleteCourse(c.Id));
         if (c.Enrolled && c.NextItem is { } next)
             return new CourseAction((c.Progress?.Percent ?? 0) == 0 ? L.T("ابدأ التعلّم", "Start learning") : L.T("كمّل التعلّم", "Continue learning"),
-                "\uE768", () => { R.Open(next); return Task.CompletedTask; });
+                Ic.Play, () => { R.Open(next); return Task.CompletedTask; });
         if (c.Enrolled) return null;
 
         if (user is null)
@@ -459,10 +459,10 @@ public sealed class CoursePage : PageView
         buttons.Children.Add(Ui.WhatsAppButton(L.T("اسأل عن الدورة", "Ask about the course"),
             () => Ui.OpenExternal(Contact.WhatsApp(L.T("السلام عليكم، أرغب في الاستفسار عن: " + c.Title, "Hello, I'd like to ask about: " + c.Title)))));
         buttons.Children.Add(Ui.M(Ui.V(10,
-            Included("\uE768", L.T($"{c.Lessons} دروس", $"{c.Lessons} lessons")),
-            Included("\uE823", Format.Hours(c.Duration)),
-            Included("\uEB95", L.T("شهادة معتمدة قابلة للتحقق", "Accredited, verifiable certificate")),
-            Included("\uE774", L.T("وصول من أي جهاز", "Access from any device"))), 0, 6, 0, 0));
+            Included(Ic.Play, L.T($"{c.Lessons} دروس", $"{c.Lessons} lessons")),
+            Included(Ic.Clock, Format.Hours(c.Duration)),
+            Included(Ic.Certificate, L.T("شهادة معتمدة قابلة للتحقق", "Accredited, verifiable certificate")),
+            Included(Ic.Globe, L.T("وصول من أي جهاز", "Access from any device"))), 0, 6, 0, 0));
         buttons.Children.Add(Ui.With(Ui.Text(L.T("للاستفسار عن مواعيد المجموعات القادمة تواصل معنا.", "Contact us for the next groups' dates."), 13, "Muted", wrap: true),
             t => { t.TextAlignment = TextAlignment.Center; t.HorizontalAlignment = HorizontalAlignment.Center; }));
 

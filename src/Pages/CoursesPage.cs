@@ -74,7 +74,7 @@ public sealed class CoursesPage : PageView
         var head = SectionHead(new Heading(T("الكتالوج الكامل", "The full catalogue"), sub,
             T("اختر المسار الذي يناسب تخصصك — الطب الرياضي، أو تدريب كرة القدم، أو اللياقة البدنية والإعداد البدني. كل دورة تنتهي بشهادة من المعهد يمكن التحقق من صحتها إلكترونياً.",
               "Programmes across sports medicine, football coaching and analysis, and physical preparation. Each ends in a certificate from the institute that can be verified online.")));
-        var field = Ui.With(Forms.Field(search, T("ابحث باسم الدورة", "Search by course name"), "\uE721", false), f => f.Width = 520);
+        var field = Ui.With(Forms.Field(search, T("ابحث باسم الدورة", "Search by course name"), Ic.Search, false), f => f.Width = 520);
         field.HorizontalAlignment = HorizontalAlignment.Left;
         var page = Ui.M(Ui.V(24, head, field, filters, count, grid, empty), 0, 48, 0, 56);
 
@@ -113,7 +113,7 @@ public sealed class CoursesPage : PageView
         // The empty state appears only when courses exist but none match, never for an empty
         // catalogue.
         empty.Content = shown.Count == 0 && list.Count > 0
-            ? EmptyState("\uE721", T("مفيش دورات بالشكل ده.", "No courses match."), null)
+            ? EmptyState(Ic.Search, T("مفيش دورات بالشكل ده.", "No courses match."), null)
             : null;
     }
 

@@ -241,7 +241,7 @@ public sealed class HomePage : PageView
         {
             var dot = new Grid { Width = 28, Height = 28 };
             dot.Children.Add(new System.Windows.Shapes.Ellipse { Fill = Theme.B(Theme.Navy) });
-            dot.Children.Add(Ui.Glyph("\uE735", 12).With<TextBlock>(g =>
+            dot.Children.Add(Ui.Glyph(Ic.Star, 12).With<TextBlock>(g =>
             { g.Foreground = System.Windows.Media.Brushes.White; g.HorizontalAlignment = HorizontalAlignment.Center; }));
             var pill = Ui.HeadText(h.Badge, 15, null);
             pill.Foreground = Theme.B(Theme.NavyDeep);
@@ -261,7 +261,7 @@ public sealed class HomePage : PageView
 
         var pills = new WrapPanel();
         // Only the first three pills get icons, and only the first is green.
-        var icons = new[] { "\uEA18", "\uE774", "\uE707" };
+        var icons = new[] { Ic.Shield, Ic.Globe, Ic.MapPin };
         for (int i = 0; i < h.Pills.Count; i++)
             pills.Children.Add(Ui.M(Ui.Pill(h.Pills[i], i == 0 ? PillTone.Turq : PillTone.Plain,
                 i < icons.Length ? icons[i] : null), 0, 0, 10, 10));
@@ -293,11 +293,11 @@ public sealed class HomePage : PageView
     {
         var holder = new Grid { Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center };
         var glow = new System.Windows.Media.RadialGradientBrush(
-            Theme.C(3194608, 0.22), System.Windows.Media.Colors.Transparent);
+            Theme.C(0x30BEF0, 0.22), System.Windows.Media.Colors.Transparent);
         holder.Children.Add(new System.Windows.Shapes.Ellipse { Fill = glow });
         holder.Children.Add(new System.Windows.Shapes.Ellipse
         {
-            Stroke = Theme.B(3194608, 0.25), StrokeThickness = 1,
+            Stroke = Theme.B(0x30BEF0, 0.25), StrokeThickness = 1,
         });
         // No URL means the bundled logo. LeftToRight keeps the image from being mirrored when the
         // app runs right-to-left.
@@ -395,7 +395,7 @@ public sealed class HomePage : PageView
             host));
     }
 
-    private static readonly string[] TrackIcons = { "\uE95E", "\uE716", "\uE945" };
+    private static readonly string[] TrackIcons = { Ic.Health, Ic.People, "\uE945" };
 
     /// <summary>A programme-track panel: image behind a legibility gradient, with
     /// the number of courses and the track's name and pitch over it.</summary>
@@ -455,7 +455,7 @@ public sealed class HomePage : PageView
         }, t.Title);
     }
 
-    private static readonly string[] FeatureIcons = { "\uEB95", "\uE716", "\uE707", "\uE930" };
+    private static readonly string[] FeatureIcons = { Ic.Certificate, Ic.People, Ic.MapPin, Ic.Completed };
 
     private static UIElement FeatureCard(Feature f, int index)
     {
@@ -500,7 +500,7 @@ public sealed class HomePage : PageView
 
     private static UIElement LibraryDoor(HomeSection.Library l)
     {
-        var icon = Ui.Box(Ui.Glyph("\uE8F1", 28, "CyanText")
+        var icon = Ui.Box(Ui.Glyph(Ic.Library, 28, "CyanText")
             .With<TextBlock>(g => g.HorizontalAlignment = HorizontalAlignment.Center),
             "CyanSoft", null, 16);
         icon.Width = 64; icon.Height = 64;
@@ -519,7 +519,7 @@ public sealed class HomePage : PageView
             20, new Thickness(40));
         var page = ((System.Windows.Media.SolidColorBrush)Theme.Get("Card")).Color;
         door.Background = new System.Windows.Media.RadialGradientBrush(
-            Theme.C(3194608, 0.16), page)
+            Theme.C(0x30BEF0, 0.16), page)
         { Center = new MPoint(0.5, 0), GradientOrigin = new MPoint(0.5, 0),
           RadiusX = 0.8, RadiusY = 1.2 };
         return door;
@@ -616,11 +616,11 @@ public sealed class HomePage : PageView
         arrows.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         // The cast chain below assumes IconButton builds a ContentControl holding a Border holding
         // a TextBlock. Any other shape throws there.
-        var nav = Ui.IconButton("\uE76B", L.T("السابق", "Previous"), () => Show(current - 1), "CyanText", 46);
-        var fwd = Ui.IconButton("\uE76C", L.T("التالي", "Next"), () => Show(current + 1), "CyanText", 46);
+        var nav = Ui.IconButton(Ic.ChevronLeft, L.T("السابق", "Previous"), () => Show(current - 1), "CyanText", 46);
+        var fwd = Ui.IconButton(Ic.ChevronRight, L.T("التالي", "Next"), () => Show(current + 1), "CyanText", 46);
         // Arrows follow reading direction: start is back in both languages.
-        ((TextBlock)((Border)((System.Windows.Controls.ContentControl)nav).Content!).Child!).Text = L.Ar ? "\uE76C" : "\uE76B";
-        ((TextBlock)((Border)((System.Windows.Controls.ContentControl)fwd).Content!).Child!).Text = L.Ar ? "\uE76B" : "\uE76C";
+        ((TextBlock)((Border)((System.Windows.Controls.ContentControl)nav).Content!).Child!).Text = L.Ar ? Ic.ChevronRight : Ic.ChevronLeft;
+        ((TextBlock)((Border)((System.Windows.Controls.ContentControl)fwd).Content!).Child!).Text = L.Ar ? Ic.ChevronLeft : Ic.ChevronRight;
         System.Windows.Controls.Grid.SetColumn(host, 1); System.Windows.Controls.Grid.SetColumn(fwd, 2);
         nav.VerticalAlignment = fwd.VerticalAlignment = VerticalAlignment.Center;
         host.Margin = new Thickness(20, 0, 20, 0);
@@ -696,11 +696,11 @@ public sealed class HomePage : PageView
         var contact = HomeCol(L.T("تواصل معنا", "Contact us"),
             Ui.With<UIElement>(Link("+201005550101  " + L.T("واتساب", "WhatsApp"), () => Ui.OpenExternal(Contact.WhatsApp())), l => ((FrameworkElement)l).FlowDirection = FlowDirection.LeftToRight),
             Ui.With<UIElement>(Link("+201005550102", () => Ui.OpenExternal("tel:+201005550102")), l => ((FrameworkElement)l).FlowDirection = FlowDirection.LeftToRight),
-            Link("info@academy.example", () => Ui.OpenExternal("mailto:info@academy.example")),
+            Link(Contact.Email, () => Ui.OpenExternal("mailto:" + Contact.Email)),
             Ui.H(14,
-                Link("Facebook", () => Ui.OpenExternal("https://www.facebook.com/ExampleAcademy/")),
-                Link("Instagram", () => Ui.OpenExternal("https://www.instagram.com/example_academy/")),
-                Link("TikTok", () => Ui.OpenExternal("https://www.tiktok.com/@example_academy"))));
+                Link("Facebook", () => Ui.OpenExternal(Contact.Facebook)),
+                Link("Instagram", () => Ui.OpenExternal(Contact.Instagram)),
+                Link("TikTok", () => Ui.OpenExternal(Contact.TikTok))));
 
         var grid = new Grid();
         // The brand column takes 1.4 of 3.4 shares, about 41% of the width.

@@ -62,7 +62,7 @@ public sealed class LessonPage : PageView
         // Finished badge, or offer to mark it done
         if (M.Session.User is not null)
         {
-            var done = Box(H(8, Glyph("\uE930", 16, "TurqText"), HeadText(L.T("أنهيت الدرس ده", "You finished this lesson"), 15, "TurqText", wrap: false)),
+            var done = Box(H(8, Glyph(Ic.Completed, 16, "TurqText"), HeadText(L.T("أنهيت الدرس ده", "You finished this lesson"), 15, "TurqText", wrap: false)),
                 "TurqSoft", radius: 99, padding: new System.Windows.Thickness(16, 8, 16, 9), borderThickness: 1);
             done.HorizontalAlignment = HorizontalAlignment.Left;
 
@@ -82,7 +82,7 @@ public sealed class LessonPage : PageView
                     // The badge replaces the button only after the server accepts the completion.
                     try { await M.Api.CompleteLesson(lesson.Id); holder.Content = done; }
                     catch (Exception ex) { mark.IsEnabled = true; Alert(ApiError.Describe(ex)); }
-                }, "\uE73E", false);
+                }, Ic.Check, false);
                 mark.HorizontalAlignment = HorizontalAlignment.Left;
                 holder.Content = mark;
             }
@@ -109,13 +109,13 @@ public sealed class LessonPage : PageView
                 var meta = string.Join(" · ",
                     new[] { file.Ext?.ToUpperInvariant() ?? "", file.Size ?? "" }.Where(x => x.Length > 0));
 
-                var badge = Box(With(Glyph("\uE723", 16, "CyanText"), g => g.HorizontalAlignment = HorizontalAlignment.Center),
+                var badge = Box(With(Glyph(Ic.Attach, 16, "CyanText"), g => g.HorizontalAlignment = HorizontalAlignment.Center),
                     "Glass", radius: 12);
                 badge.Width = badge.Height = 44;
 
                 stack.Children.Add(Plain(Card(Spread(H(14, badge,
                     V(2, HeadText(name, 16), meta.Length > 0 ? Text(meta, 13, "Muted") : null)),
-                    Glyph("\uE896", 18, "CyanText"))), () => OpenExternal(file.Url), name));
+                    Glyph(Ic.Download, 18, "CyanText"))), () => OpenExternal(file.Url), name));
             }
         }
 

@@ -92,50 +92,50 @@ public sealed class MorePage : PageView
         }
 
         Element services = Hero(
-            Tile("\uEB95", L.T("التحقق من الشهادات", "Verify a certificate"),
+            Tile(Ic.Certificate, L.T("التحقق من الشهادات", "Verify a certificate"),
                 action: () => R.Push(new VerifyPage())),
-            Tile("\uE8F1", L.T("المكتبة", "Library"), action: () => R.Push(new LibraryPage())),
-            Tile("\uE8A5", L.T("المقالات", "Articles"), action: () => R.Push(new ArticlesPage())),
-            Tile("\uE77B", L.T("انضم كمحاضر", "Join as a lecturer"),
+            Tile(Ic.Library, L.T("المكتبة", "Library"), action: () => R.Push(new LibraryPage())),
+            Tile(Ic.Document, L.T("المقالات", "Articles"), action: () => R.Push(new ArticlesPage())),
+            Tile(Ic.Contact, L.T("انضم كمحاضر", "Join as a lecturer"),
                 action: () => Web(SitePage.BecomeInstructor, L.T("انضم كمحاضر", "Join as a lecturer"))));
 
         Element institute = Hero(
-            Tile("\uE716", L.T("المدربون والمحاضرون", "Instructors"),
+            Tile(Ic.People, L.T("المدربون والمحاضرون", "Instructors"),
                 action: () => R.Push(new InstructorsPage())),
-            Tile("\uE735", L.T("آراء الدارسين", "Testimonials"),
+            Tile(Ic.Star, L.T("آراء الدارسين", "Testimonials"),
                 action: () => R.Push(new TestimonialsPage())),
-            Tile("\uE8B9", L.T("ألبوم الصور", "Photo album"),
+            Tile(Ic.Pictures, L.T("ألبوم الصور", "Photo album"),
                 action: () => R.Push(new GalleryPage())),
-            Tile("\uE946", L.T("من نحن", "About us"),
+            Tile(Ic.Info, L.T("من نحن", "About us"),
                 action: () => Web(SitePage.About, L.T("من نحن", "About us"))),
-            Tile("\uE716", L.T("مجلس الإدارة", "Board of directors"),
+            Tile(Ic.People, L.T("مجلس الإدارة", "Board of directors"),
                 action: () => Web(SitePage.Board, L.T("مجلس الإدارة", "Board of directors"))),
-            Tile("\uEB95", L.T("الشراكات والاعتمادات", "Partnerships"),
+            Tile(Ic.Certificate, L.T("الشراكات والاعتمادات", "Partnerships"),
                 action: () => Web(SitePage.Partnership, L.T("الشراكات", "Partnerships"))),
-            Tile("\uE713", L.T("خدماتنا", "Our services"),
+            Tile(Ic.Settings, L.T("خدماتنا", "Our services"),
                 action: () => Web(SitePage.Services, L.T("خدماتنا", "Our services"))));
 
         Element contact = Hero(
-            Tile("\uE8BD", L.T("واتساب", "WhatsApp"), "+201000000001",
+            Tile(Ic.Chat, L.T("واتساب", "WhatsApp"), "+201000000001",
                 action: () => Ui.OpenExternal(Contact.WhatsApp(L.T(
                     "السلام عليكم، أريد الاستفسار عن دورات المعهد.",
                     "Hello, I'd like to ask about the institute's courses.")))),
-            Tile("\uE717", L.T("اتصل بنا", "Call us"), "+201000000002",
+            Tile(Ic.Phone, L.T("اتصل بنا", "Call us"), "+201000000002",
                 action: () => Ui.OpenExternal("tel:+201000000002")),
-            Tile("\uE715", L.T("البريد الإلكتروني", "Email"), "info@sportsacademy.example",
+            Tile(Ic.Mail, L.T("البريد الإلكتروني", "Email"), "info@sportsacademy.example",
                 action: () => Ui.OpenExternal("mailto:info@sportsacademy.example")),
-            Tile("\uE774", "Facebook", action: () => Ui.OpenExternal("https://www.facebook.com/SportsAcademyExample/")),
-            Tile("\uE8BD", "Messenger", action: () => Ui.OpenExternal("https://m.me/SportsAcademyExample")),
-            Tile("\uE8B9", "Instagram", action: () => Ui.OpenExternal("https://www.instagram.com/sports_academy_example/")),
-            Tile("\uE714", "TikTok", action: () => Ui.OpenExternal("https://www.tiktok.com/@sportsacademyexample")));
+            Tile(Ic.Globe, "Facebook", action: () => Ui.OpenExternal("https://www.facebook.com/SportsAcademyExample/")),
+            Tile(Ic.Chat, "Messenger", action: () => Ui.OpenExternal("https://m.me/SportsAcademyExample")),
+            Tile(Ic.Pictures, "Instagram", action: () => Ui.OpenExternal("https://www.instagram.com/sports_academy_example/")),
+            Tile(Ic.Video, "TikTok", action: () => Ui.OpenExternal("https://www.tiktok.com/@sportsacademyexample")));
 
         Element settings = Hero(
-            Tile("\uE774", L.T("اللغة", "Language"),
+            Tile(Ic.Globe, L.T("اللغة", "Language"),
                 sub: L.Ar ? "العربية" : "English", action: SwitchLanguage),
-            Tile(Theme.Dark ? "\uE708" : "\uE706", L.T("المظهر", "Appearance"), themeName(), CycleTheme),
-            Tile("\uEA18", L.T("سياسة الخصوصية", "Privacy policy"),
+            Tile(Theme.Dark ? Ic.Moon : Ic.Sun, L.T("المظهر", "Appearance"), themeName(), CycleTheme),
+            Tile(Ic.Shield, L.T("سياسة الخصوصية", "Privacy policy"),
                 action: () => Web(SitePage.Privacy, L.T("سياسة الخصوصية", "Privacy policy"))),
-            Tile("\uE72C", L.T("سياسة الاسترداد", "Refund policy"),
+            Tile(Ic.Refresh, L.T("سياسة الاسترداد", "Refund policy"),
                 action: () => Web(SitePage.Refund, L.T("سياسة الاسترداد", "Refund policy"))));
 
         // The fallback branch shows Dark, which matches CycleTheme's handling of unknown values.
@@ -240,7 +240,7 @@ public sealed class VerifyPage : PageView
             ColumnDefinitions = { new ColumnDefinition(), new ColumnDefinition { Width = GridLength.Auto } },
         };
 
-        var field = Forms.Field(Number, L.T("رقم الشهادة", "Certificate number"), "\uEB95", ltr: true);
+        var field = Forms.Field(Number, L.T("رقم الشهادة", "Certificate number"), Ic.Certificate, ltr: true);
         Grid.SetColumn(check, 1);
         check.Margin = new Thickness(12, 0, 0, 0);
 
@@ -307,7 +307,7 @@ public sealed class VerifyPage : PageView
                 CertificateCheck.Found found => Found(found.Certificate),
 
                 CertificateCheck.NotFound nope => Ui.Box(
-                    Ui.H(10, Ui.Glyph("\uE946", 18, "Sale"),
+                    Ui.H(10, Ui.Glyph(Ic.Info, 18, "Sale"),
                         Ui.Text(nope.Message.Length > 0 ? nope.Message : L.T("مفيش شهادة بالرقم ده.",
                             "No certificate with this number."), 16, "Sale")),
                     null, "Sale", padding: new Thickness(18)),
@@ -332,7 +332,7 @@ public sealed class VerifyPage : PageView
     private static Element Found(Certificate c) => Ui.M(
         Ui.Box(
             Ui.V(14,
-                Ui.H(10, Ui.Glyph("\uE930", 24, "TurqText"),
+                Ui.H(10, Ui.Glyph(Ic.Completed, 24, "TurqText"),
                     Ui.HeadText(L.T("شهادة موثّقة", "Verified certificate"), 24, "TurqText")),
                 Ui.Divider(),
                 Row(L.T("الاسم", "Name"), c.NameAr),

@@ -72,16 +72,16 @@ public sealed class GalleryPage : ListPage<GalleryPhoto>
                 System.Windows.Media.Color.FromArgb(0xF0, 0x00, 0x00, 0x00)),
             Focusable = true,
         };
-        var close = Arrow("\uE711",
+        var close = Arrow(Ic.Cancel,
             () => App.Window.Root.Children.Remove(layer),
             System.Windows.HorizontalAlignment.Right);
         close.VerticalAlignment = System.Windows.VerticalAlignment.Top;
         layer.Children.Add(frame);
         layer.Children.Add(caption);
         // In Arabic the two glyphs swap, so the same buttons show mirrored chevrons.
-        layer.Children.Add(Arrow(L.Ar ? "\uE76C" : "\uE76B",
+        layer.Children.Add(Arrow(L.Ar ? Ic.ChevronRight : Ic.ChevronLeft,
             () => Switch(index - 1), System.Windows.HorizontalAlignment.Left));
-        layer.Children.Add(Arrow(L.Ar ? "\uE76B" : "\uE76C",
+        layer.Children.Add(Arrow(L.Ar ? Ic.ChevronLeft : Ic.ChevronRight,
             () => Switch(index + 1), System.Windows.HorizontalAlignment.Right));
         // Added last so it draws above the frame and caption, which share the same grid cell.
         layer.Children.Add(close);
@@ -137,6 +137,6 @@ public sealed class LibraryPage : ListPage<Book>
                 Ui.With(Ui.HeadText(b.Title, 19), t => t.MaxWidth = 380),
                 b.Meta.Length > 0 ? Ui.With(Ui.Text(b.Meta, 14, "Muted"), t => t.MaxWidth = 380) : null,
                 Ui.With(Ui.Ghost(L.T("حمّل الكتاب", "Download"),
-                    () => Ui.OpenExternal(b.Url), "\uE896"),
+                    () => Ui.OpenExternal(b.Url), Ic.Download),
                     x => x.HorizontalAlignment = System.Windows.HorizontalAlignment.Left))), 18)));
 }

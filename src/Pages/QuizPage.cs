@@ -201,7 +201,7 @@ public sealed class QuizPage : PageView
         var (earned, total, grade) = (Format.Number(result.EarnedMarks), Format.Number(result.TotalMarks), Format.Number(result.PassingGrade));
         return Page(
             Box(V(10,
-                    H(10, Glyph(passed ? "\uE930" : "\uE711", 24, passed ? "TurqText" : "Sale"),
+                    H(10, Glyph(passed ? Ic.Completed : Ic.Cancel, 24, passed ? "TurqText" : "Sale"),
                         HeadText(passed ? L.T("نجحت في الاختبار", "You passed") : L.T("موصلتش لدرجة النجاح المرة دي", "Not passed this time"), 24, passed ? "TurqText" : "Sale")),
                     Ltr(HeadText(Format.Number(result.Percent) + "%", 44, "Text", FontWeights.ExtraBold, false)),
                     Text(L.T($"{earned} من {total} درجة · درجة النجاح {grade}%", $"{earned} of {total} marks · passing grade {grade}%"), 16, "TextSoft")),
@@ -218,8 +218,8 @@ public sealed class QuizPage : PageView
         var correct = review?.CorrectAnswerIds ?? [];
         var (glyph, brush, verdict) = review?.IsCorrect switch
         {
-            true => ("\uE930", "TurqText", L.T("إجابة صحيحة", "Correct")),
-            false => ("\uE711", "Sale", L.T("إجابة خاطئة", "Wrong")),
+            true => (Ic.Completed, "TurqText", L.T("إجابة صحيحة", "Correct")),
+            false => (Ic.Cancel, "Sale", L.T("إجابة خاطئة", "Wrong")),
             _ => (Ic.Info, "Muted", review?.Answered == false ? L.T("لم تُجب", "Not answered") : L.T("تحت المراجعة", "Awaiting review")),
         };
         var written = answer switch { QuizAnswer.Text t => t.Value, QuizAnswer.BlankList b => string.Join(" · ", b.Values), _ => "" };

@@ -264,7 +264,7 @@ public sealed class MainWindow : Window
             Nav(Section.Assistant, "المساعد", "Assistant"),
             Nav(Section.More, "المزيد", "More"));
 
-        var themeBtn = Ui.IconButton(Theme.Dark ? "\uE706" : "\uE708",
+        var themeBtn = Ui.IconButton(Theme.Dark ? Ic.Sun : Ic.Moon,
             L.T("تبديل المظهر", "Switch theme"), () =>
             {
                 // Flips between light and dark only; a "system" setting becomes an explicit choice

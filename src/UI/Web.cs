@@ -154,7 +154,7 @@ public sealed class VideoView : Border
         var play = new Grid { Width = 78, Height = 78 };
         play.Children.Add(new System.Windows.Shapes.Ellipse { Fill = Theme.B(Theme.Cyan) });
         // Nudged right and forced left-to-right so the triangle points right in Arabic layout.
-        play.Children.Add(Ui.With(Ui.Glyph("\uE768", 28, null),
+        play.Children.Add(Ui.With(Ui.Glyph(Ic.Play, 28, null),
             t => { t.Foreground = Theme.B(Theme.DarkPage); t.HorizontalAlignment = HorizontalAlignment.Center; t.Margin = new Thickness(4, 0, 0, 0); t.FlowDirection = FlowDirection.LeftToRight; }));
         var b = Ui.Plain(play, Start, L.T("شغّل الفيديو", "Play the video"));
         b.HorizontalAlignment = HorizontalAlignment.Center;
