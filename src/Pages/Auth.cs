@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DrariDor.Data;
 using DrariDor.UI;
-using PasswordBoxBase = System.Windows.Controls.PasswordBox;
 
 namespace DrariDor.Pages;
 
@@ -11,7 +10,7 @@ public sealed class LoginPage : PageView
     public override string Title => L.T("تسجيل الدخول", "Sign in");
 
     internal readonly TextBox LoginBox = new();
-    internal readonly PasswordBoxBase PasswordBox = new();
+    internal readonly PasswordBox PasswordBox = new();
     readonly TextBlock error = Ui.Text("", 15, "Sale");
     readonly Button submit;
 
@@ -84,7 +83,7 @@ public sealed class RegisterPage : PageView
     public override string Title => L.T("إنشاء حساب", "Create account");
 
     readonly TextBox first = new(), last = new(), username = new(), email = new();
-    readonly PasswordBoxBase password = new(), confirm = new();
+    readonly PasswordBox password = new(), confirm = new();
     readonly CheckBox terms = new();
     readonly Dictionary<string, Action<string?>> errors = new();
     readonly TextBlock error = Ui.Text("", 15, "Sale");
@@ -97,8 +96,8 @@ public sealed class RegisterPage : PageView
         names.ColumnDefinitions.Add(new ColumnDefinition());
         names.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
         names.ColumnDefinitions.Add(new ColumnDefinition());
-        var firstBox = Ho("first_name", first, Forms.Field(first, L.T("الاسم الأول", "First name"), null, false));
-        var lastBox = Ho("last_name", last, Forms.Field(last, L.T("الاسم الأخير", "Last name"), null, false));
+        var firstBox = WithError("first_name", first, Forms.Field(first, L.T("الاسم الأول", "First name"), null, false));
+        var lastBox = WithError("last_name", last, Forms.Field(last, L.T("الاسم الأخير", "Last name"), null, false));
         Grid.SetColumn(lastBox, 2);
         names.Children.Add(firstBox);
         names.Children.Add(lastBox);
@@ -125,10 +124,10 @@ public sealed class RegisterPage : PageView
             Ui.HeadText(L.T("حساب جديد في المعهد", "A new institute account"), 26),
             Ui.Text(L.T("نفس الحساب بيشتغل على الموقع والبرنامج.", "The same account works on the website and in the app."), 15, "Muted"),
             names,
-            Ho("user_login", username, Forms.Field(username, L.T("اسم المستخدم (بالإنجليزي)", "Username"), null, true)),
-            Ho("email", email, Forms.Field(email, L.T("البريد الإلكتروني", "Email"), null, true)),
-            Ho("password", password, Forms.Password(password, L.T("كلمة المرور", "Password"))),
-            Ho("password_confirmation", confirm, Forms.Password(confirm, L.T("تأكيد كلمة المرور", "Confirm password"))),
+            WithError("user_login", username, Forms.Field(username, L.T("اسم المستخدم (بالإنجليزي)", "Username"), null, true)),
+            WithError("email", email, Forms.Field(email, L.T("البريد الإلكتروني", "Email"), null, true)),
+            WithError("password", password, Forms.Password(password, L.T("كلمة المرور", "Password"))),
+            WithError("password_confirmation", confirm, Forms.Password(confirm, L.T("تأكيد كلمة المرور", "Confirm password"))),
             terms, termsError, error, submit);
 
         var card = Ui.Card(form, 36);
@@ -186,7 +185,7 @@ public sealed class RegisterPage : PageView
         }
         catch (ApiError e)
         {
-            // Server field errors use the same keys as Ho, so they land under the matching boxes.
+            // Server field errors use the same keys as WithError, so they land under the matching boxes.
             Show(e.Fields);
             error.Text = e.Friendly;
             error.Visibility = Visibility.Visible;
@@ -213,7 +212,7 @@ public sealed class RegisterPage : PageView
     /// The key must match the field name the server reports errors under. Registering the same key
     /// twice keeps only the later setter.
     /// </summary>
-    FrameworkElement Ho(string key, Control box, FrameworkElement view)
+    FrameworkElement WithError(string key, Control box, FrameworkElement view)
     {
         var (wrapped, set) = Forms.WithError(view, box);
         errors[key] = set;

@@ -104,14 +104,14 @@ public sealed class CoursePage : PageView
     {
         const double gap = 10;
         var crumb = Ui.H(gap,
-            Hr(L.T("الرئيسية", "Home"), () => R.Show(Section.Home)),
+            Crumb(L.T("الرئيسية", "Home"), () => R.Show(Section.Home)),
             Ui.Text("/", 14, "Muted"),
-            Hr(L.T("الدورات", "Courses"), () => R.ShowCourses()),
+            Crumb(L.T("الدورات", "Courses"), () => R.ShowCourses()),
             c.Category is null ? null : Ui.Text("/", 14, "Muted"),
-            c.Category is { } cat ? Hr(cat.Name, () => R.ShowCourses(cat.Id), "CyanText") : null);
+            c.Category is { } cat ? Crumb(cat.Name, () => R.ShowCourses(cat.Id), "CyanText") : null);
 
         var tags = Ui.H(8,
-            c.Category is { } am ? Ui.Pill(am.Name, PillTone.Accent) : null,
+            c.Category is { } category ? Ui.Pill(category.Name, PillTone.Accent) : null,
             c.Price?.DiscountPercent is { } pct ? Ui.Pill(L.T($"خصم {pct}%", $"{pct}% off"), PillTone.Sale) : null);
 
         // Facts with an empty value are dropped. The student count is empty when it is null or
@@ -492,5 +492,5 @@ public sealed class CoursePage : PageView
         return border;
     }
 
-    internal static UIElement Hr(string text, Action go, string brush = "Muted") => Ui.Plain(Ui.Text(text, 14, brush, wrap: false), go);
+    internal static UIElement Crumb(string text, Action go, string brush = "Muted") => Ui.Plain(Ui.Text(text, 14, brush, wrap: false), go);
 }

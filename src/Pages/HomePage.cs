@@ -2,11 +2,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using GradientStop = System.Windows.Media.GradientStop;
-using MLinearGradientBrush = System.Windows.Media.LinearGradientBrush;
-using MPoint = System.Windows.Point;
+using LinearGradientBrush = System.Windows.Media.LinearGradientBrush;
 using DrariDor.Data;
 using DrariDor.UI;
-using UiLabel = DrariDor.UI.Label;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 
 namespace DrariDor.Pages;
@@ -220,9 +218,9 @@ public sealed class HomePage : PageView
             // Assumes the "Page" resource is a SolidColorBrush. The colour is read once here, so
             // the wash keeps the theme active when the hero was built.
             var page = ((System.Windows.Media.SolidColorBrush)Theme.Get("Page")).Color;
-            var wash = new MLinearGradientBrush
+            var wash = new LinearGradientBrush
             {
-                StartPoint = new MPoint(0, 0), EndPoint = new MPoint(0, 1),
+                StartPoint = new Point(0, 0), EndPoint = new Point(0, 1),
                 GradientStops =
                 {
                     new GradientStop(System.Windows.Media.Color.FromArgb(Theme.Dark ? (byte)0xCC : (byte)0xE6, page.R, page.G, page.B), 0),
@@ -248,7 +246,7 @@ public sealed class HomePage : PageView
             badge = new Border
             {
                 Child = Ui.H(10, dot, pill),
-                Background = new MLinearGradientBrush(Theme.Turquoise, Theme.Cyan, 0),
+                Background = new LinearGradientBrush(Theme.Turquoise, Theme.Cyan, 0),
                 CornerRadius = new CornerRadius(99),
                 Padding = new Thickness(6, 6, 18, 6),
                 HorizontalAlignment = HorizontalAlignment.Left,
@@ -405,9 +403,9 @@ public sealed class HomePage : PageView
         panel.Children.Add(new RemoteImage(t.Image, System.Windows.Media.Stretch.UniformToFill, 20, true));
 
         var page = ((System.Windows.Media.SolidColorBrush)Theme.Get("Page")).Color;
-        var wash = new MLinearGradientBrush
+        var wash = new LinearGradientBrush
         {
-            StartPoint = new MPoint(0, 0), EndPoint = new MPoint(0, 1),
+            StartPoint = new Point(0, 0), EndPoint = new Point(0, 1),
             GradientStops =
             {
                 new GradientStop(System.Windows.Media.Color.FromArgb(0x33, page.R, page.G, page.B), 0),
@@ -478,7 +476,7 @@ public sealed class HomePage : PageView
             Ui.HeadText(f.Title, 19, "Text", wrap: true),
             Ui.Text(f.Text, 16, "Muted", wrap: true).With<TextBlock>(t => t.LineHeight = 28));
         var border = Ui.Box(column, null, "Line", 20, new Thickness(28));
-        border.Background = new MLinearGradientBrush(
+        border.Background = new LinearGradientBrush(
             ((System.Windows.Media.SolidColorBrush)Theme.Get("Glass")).Color,
             ((System.Windows.Media.SolidColorBrush)Theme.Get("Page")).Color, 45);
         return border;
@@ -517,10 +515,10 @@ public sealed class HomePage : PageView
                 () => R.Push(new LibraryPage()), null, false).With<Button>(b =>
                 b.HorizontalAlignment = HorizontalAlignment.Center)), null, "LineStrong",
             20, new Thickness(40));
-        var page = ((System.Windows.Media.SolidColorBrush)Theme.Get("Card")).Color;
+        var card = ((System.Windows.Media.SolidColorBrush)Theme.Get("Card")).Color;
         door.Background = new System.Windows.Media.RadialGradientBrush(
-            Theme.C(0x30BEF0, 0.16), page)
-        { Center = new MPoint(0.5, 0), GradientOrigin = new MPoint(0.5, 0),
+            Theme.C(0x30BEF0, 0.16), card)
+        { Center = new Point(0.5, 0), GradientOrigin = new Point(0.5, 0),
           RadiusX = 0.8, RadiusY = 1.2 };
         return door;
     }
@@ -594,14 +592,14 @@ public sealed class HomePage : PageView
                         item.Role.Length > 0 ? Ui.Text(item.Role, 14, "Muted", wrap: true) : null))), 32);
             // Dots are rebuilt on each change so the current one is drawn wide (24 px against 9).
             dots.Children.Clear();
-            for (int i2 = 0; i2 < t.Items.Count; i2++)
+            for (int index = 0; index < t.Items.Count; index++)
             {
-                var on = i2 == current;
+                var on = index == current;
                 var dot = new Border { Width = on ? 24 : 9, Height = 9, CornerRadius = new CornerRadius(5) };
                 dot.SetResourceReference(Border.BackgroundProperty, on ? "Cyan" : "LineStrong");
-                // Copies the loop variable. A lambda capturing i2 itself would see its final
+                // Copies the loop variable. A lambda capturing index itself would see its final
                 // value, and every dot would jump to the same index.
-                int target = i2;
+                int target = index;
                 dots.Children.Add(Ui.Plain(dot, () => Show(target)));
             }
         }
@@ -616,15 +614,15 @@ public sealed class HomePage : PageView
         arrows.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         // The cast chain below assumes IconButton builds a ContentControl holding a Border holding
         // a TextBlock. Any other shape throws there.
-        var nav = Ui.IconButton(Ic.ChevronLeft, L.T("السابق", "Previous"), () => Show(current - 1), "CyanText", 46);
-        var fwd = Ui.IconButton(Ic.ChevronRight, L.T("التالي", "Next"), () => Show(current + 1), "CyanText", 46);
+        var previous = Ui.IconButton(Ic.ChevronLeft, L.T("السابق", "Previous"), () => Show(current - 1), "CyanText", 46);
+        var next = Ui.IconButton(Ic.ChevronRight, L.T("التالي", "Next"), () => Show(current + 1), "CyanText", 46);
         // Arrows follow reading direction: start is back in both languages.
-        ((TextBlock)((Border)((System.Windows.Controls.ContentControl)nav).Content!).Child!).Text = L.Ar ? Ic.ChevronRight : Ic.ChevronLeft;
-        ((TextBlock)((Border)((System.Windows.Controls.ContentControl)fwd).Content!).Child!).Text = L.Ar ? Ic.ChevronLeft : Ic.ChevronRight;
-        System.Windows.Controls.Grid.SetColumn(host, 1); System.Windows.Controls.Grid.SetColumn(fwd, 2);
-        nav.VerticalAlignment = fwd.VerticalAlignment = VerticalAlignment.Center;
+        ((TextBlock)((Border)((System.Windows.Controls.ContentControl)previous).Content!).Child!).Text = L.Ar ? Ic.ChevronRight : Ic.ChevronLeft;
+        ((TextBlock)((Border)((System.Windows.Controls.ContentControl)next).Content!).Child!).Text = L.Ar ? Ic.ChevronLeft : Ic.ChevronRight;
+        System.Windows.Controls.Grid.SetColumn(host, 1); System.Windows.Controls.Grid.SetColumn(next, 2);
+        previous.VerticalAlignment = next.VerticalAlignment = VerticalAlignment.Center;
         host.Margin = new Thickness(20, 0, 20, 0);
-        arrows.Children.Add(nav); arrows.Children.Add(host); arrows.Children.Add(fwd);
+        arrows.Children.Add(previous); arrows.Children.Add(host); arrows.Children.Add(next);
 
         return Ui.V(28, heading, arrows, dots,
             Ui.With<Button>(Ui.LinkArrow(L.T("كل الآراء", "All testimonials"),
@@ -666,7 +664,7 @@ public sealed class HomePage : PageView
         {
             Child = panel, Padding = new Thickness(48, 52, 48, 52),
             CornerRadius = new CornerRadius(20),
-            Background = new MLinearGradientBrush(Theme.Navy, Theme.NavyDeep, 45),
+            Background = new LinearGradientBrush(Theme.Navy, Theme.NavyDeep, 45),
         };
         return border;
     }

@@ -41,15 +41,15 @@ public sealed class MorePage : PageView
                 Ui.HeadText(text, 20)),
             0, 12, 0, 0);
 
-        var session = M.Session.User;
-        var card = session != null
+        var user = M.Session.User;
+        var card = user != null
             ? Ui.Box(
                 Ui.Spread(
                     Ui.H(14,
-                        Ui.Avatar(session.Name, session.Avatar, 56),
+                        Ui.Avatar(user.Name, user.Avatar, 56),
                         Ui.V(2,
-                            Ui.HeadText(session.Name, 18),
-                            Ui.Ltr(Ui.Text(session.Email, 14, "Muted")))),
+                            Ui.HeadText(user.Name, 18),
+                            Ui.Ltr(Ui.Text(user.Email, 14, "Muted")))),
                     Ui.Ghost(L.T("تسجيل الخروج", "Sign out"), async () =>
                         await M.Api.Logout(), glyph: "\uF3B1")),
                 "CyanSoft", "CyanBorder",
@@ -91,7 +91,7 @@ public sealed class MorePage : PageView
             App.Restyle();
         }
 
-        Element services = Hero(
+        Element services = Tiles(
             Tile(Ic.Certificate, L.T("التحقق من الشهادات", "Verify a certificate"),
                 action: () => R.Push(new VerifyPage())),
             Tile(Ic.Library, L.T("المكتبة", "Library"), action: () => R.Push(new LibraryPage())),
@@ -99,7 +99,7 @@ public sealed class MorePage : PageView
             Tile(Ic.Contact, L.T("انضم كمحاضر", "Join as a lecturer"),
                 action: () => Web(SitePage.BecomeInstructor, L.T("انضم كمحاضر", "Join as a lecturer"))));
 
-        Element institute = Hero(
+        Element institute = Tiles(
             Tile(Ic.People, L.T("المدربون والمحاضرون", "Instructors"),
                 action: () => R.Push(new InstructorsPage())),
             Tile(Ic.Star, L.T("آراء الدارسين", "Testimonials"),
@@ -115,7 +115,7 @@ public sealed class MorePage : PageView
             Tile(Ic.Settings, L.T("خدماتنا", "Our services"),
                 action: () => Web(SitePage.Services, L.T("خدماتنا", "Our services"))));
 
-        Element contact = Hero(
+        Element contact = Tiles(
             Tile(Ic.Chat, L.T("واتساب", "WhatsApp"), "+201000000001",
                 action: () => Ui.OpenExternal(Contact.WhatsApp(L.T(
                     "السلام عليكم، أريد الاستفسار عن دورات المعهد.",
@@ -129,7 +129,7 @@ public sealed class MorePage : PageView
             Tile(Ic.Pictures, "Instagram", action: () => Ui.OpenExternal("https://www.instagram.com/sports_academy_example/")),
             Tile(Ic.Video, "TikTok", action: () => Ui.OpenExternal("https://www.tiktok.com/@sportsacademyexample")));
 
-        Element settings = Hero(
+        Element settings = Tiles(
             Tile(Ic.Globe, L.T("اللغة", "Language"),
                 sub: L.Ar ? "العربية" : "English", action: SwitchLanguage),
             Tile(Theme.Dark ? Ic.Moon : Ic.Sun, L.T("المظهر", "Appearance"), themeName(), CycleTheme),
@@ -193,7 +193,7 @@ public sealed class MorePage : PageView
     /// <summary>
     /// Tiles are at least 300 wide and limited to three columns, with a spacing of 14.
     /// </summary>
-    internal static AdaptiveGrid Hero(params Element[] tiles)
+    internal static AdaptiveGrid Tiles(params Element[] tiles)
     {
         var grid = new AdaptiveGrid { MinItemWidth = 300, MaxColumns = 3, Spacing = 14 };
         foreach (var tile in tiles)

@@ -313,10 +313,10 @@ public sealed class MainWindow : Window
         }
         // Columns: brand and actions take their natural width, nav gets the rest and centres in
         // it.
-        var header1 = new Grid();
-        header1.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        header1.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        header1.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var bar = new Grid();
+        bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         // All three cells are vertically centred.
         // RTL shell: the FIRST column (items[0]) sits on the RIGHT so the wordmark
         // reads at the reading end.
@@ -327,10 +327,10 @@ public sealed class MainWindow : Window
         actions.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(nav, 1);   // middle
         Grid.SetColumn(actions, 2); // trailing end
-        header1.Children.Add(brandBtn);
-        header1.Children.Add(nav);
-        header1.Children.Add(actions);
-        header.Child = Ui.M(Ui.Contain(header1, 1320, 28), 0, 12, 0, 12);
+        bar.Children.Add(brandBtn);
+        bar.Children.Add(nav);
+        bar.Children.Add(actions);
+        header.Child = Ui.M(Ui.Contain(bar, 1320, 28), 0, 12, 0, 12);
     }
 
     protected override void OnRenderSizeChanged(SizeChangedInfo info)
