@@ -128,7 +128,7 @@ public static class Parse
     public static IReadOnlyList<Book> Library(Page page)
     {
         // Scoping to <main> keeps the header's and footer's own links out of the results.
-        var main = page.Root.First("main") ?? (IElement)(page.Document.Body ?? page.Root);
+        var main = page.Root.First("main") ?? page.Document.Body ?? page.Root;
         var seen = new HashSet<string>();
         var books = new List<Book>();
 

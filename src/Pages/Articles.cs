@@ -45,7 +45,7 @@ public sealed class ArticlesPage : ListPage<Post>
             card.SizeChanged += (_, e) => card.Clip = new System.Windows.Media.RectangleGeometry(
                 new System.Windows.Rect(e.NewSize), 20, 20);
             // Only the id is passed; ArticlePage looks the post up itself.
-            return (UIElement)Ui.Plain(card, () => PageView.R.Push(new ArticlePage(p.Id)), p.Title);
+            return Ui.Plain(card, () => PageView.R.Push(new ArticlePage(p.Id)), p.Title);
         }));
 }
 

@@ -180,9 +180,9 @@ namespace DrariDor.Pages
             // request can't be started from them.
             if (!typing && last is not null && !last.FromUser)
             {
-                foreach (var c in last.Chips)   // the site's .chip: pill, brand border/text
+                foreach (var chip in last.Chips)   // the site's .chip: pill, brand border/text
                 {
-                    var pill = Ui.Box(Ui.With(Ui.HeadText(c.Label, 14,
+                    var pill = Ui.Box(Ui.With(Ui.HeadText(chip.Label, 14,
                         Theme.Dark ? "CyanText" : null, null, false),
                         t => { if (!Theme.Dark) t.Foreground = Theme.B(Theme.Navy); }),
                         "Elevated", null, 99,
@@ -193,7 +193,6 @@ namespace DrariDor.Pages
                     {
                         pill.BorderBrush = Theme.B(Theme.Navy);
                     }
-                    var chip = c;
                     // Q wins when present; with no Q, a chip with an intent sends an empty
                     // question and lets the intent speak, while a chip with neither sends its own
                     // label as the question. The label is always what the user's bubble shows.
@@ -309,9 +308,8 @@ namespace DrariDor.Pages
             bubble.HorizontalAlignment = m.FromUser ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Left;
             stack.Children.Add(bubble);
 
-            foreach (var c in m.Cards)
+            foreach (var card in m.Cards)
             {
-                var card = c;
                 var actions = Ui.H(8,
                     ChatButton(L.T("التفاصيل", "Details"), "", () => R.Site(card.Url, card.Title)),
                     card.Buy.Length > 0 ? ChatButton(L.T("سجّل", "Enrol"), "primary", () => R.Site(card.Buy, card.Title)) : null);

@@ -617,8 +617,8 @@ public sealed class HomePage : PageView
         var previous = Ui.IconButton(Ic.ChevronLeft, L.T("السابق", "Previous"), () => Show(current - 1), "CyanText", 46);
         var next = Ui.IconButton(Ic.ChevronRight, L.T("التالي", "Next"), () => Show(current + 1), "CyanText", 46);
         // Arrows follow reading direction: start is back in both languages.
-        ((TextBlock)((Border)((System.Windows.Controls.ContentControl)previous).Content!).Child!).Text = L.Ar ? Ic.ChevronRight : Ic.ChevronLeft;
-        ((TextBlock)((Border)((System.Windows.Controls.ContentControl)next).Content!).Child!).Text = L.Ar ? Ic.ChevronLeft : Ic.ChevronRight;
+        ((TextBlock)((Border)previous.Content!).Child!).Text = L.Ar ? Ic.ChevronRight : Ic.ChevronLeft;
+        ((TextBlock)((Border)next.Content!).Child!).Text = L.Ar ? Ic.ChevronLeft : Ic.ChevronRight;
         System.Windows.Controls.Grid.SetColumn(host, 1); System.Windows.Controls.Grid.SetColumn(next, 2);
         previous.VerticalAlignment = next.VerticalAlignment = VerticalAlignment.Center;
         host.Margin = new Thickness(20, 0, 20, 0);
