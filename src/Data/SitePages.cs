@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace DrariDor.Data;
 
 public static class SitePages

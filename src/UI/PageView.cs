@@ -166,7 +166,7 @@ public sealed class Router
             (SitePage.Verify, () => new Pages.VerifyPage()),
         ];
         (SitePage _, Func<PageView>? make) = pages.FirstOrDefault(p =>
-            slash == SitePages.Paths(p.Page).Item1.ToLowerInvariant() || slash == SitePages.Paths(p.Page).Item2.ToLowerInvariant());
+            slash == SitePages.Paths(p.Page).Ar.ToLowerInvariant() || slash == SitePages.Paths(p.Page).En.ToLowerInvariant());
         // Fixed paths are matched first, then site pages, then known courses. Anything left opens
         // in the web view, not signed in.
         switch (slash)
