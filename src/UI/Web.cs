@@ -23,9 +23,7 @@ public static class WebEnv
 
     /// <summary>بيئة واحدة لكل العمر: ذاكرة التخزين والكوكيز تبقى بين الجلسات.</summary>
     public static Task<CoreWebView2Environment> Get()
-        => env ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "DrariDor", "WebView2"));
+        => env ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(Settings.Folder, "WebView2"));
 
     /// <summary>منصات اجتماعية وملفات تحميل تفتح في برنامج ويندوز الخاص بها لا داخل صفحة التسجيل.</summary>
     static readonly string[] External = ["whatsapp.com", "wa.me", "m.me", "facebook.com", "instagram.com", "tiktok.com", "youtube.com", "youtu.be", "t.me"];
